@@ -1,0 +1,37 @@
+namespace Celeste.Mod.CelesteButtplug;
+
+public enum EasingFunction
+{
+    Linear,
+    
+    EaseInSine,
+    EaseOutSine,
+    EaseInOutSine, 
+    EaseInCubic, 
+    EaseOutCubic, 
+    EaseInOutCubic, 
+    EaseInQuint,
+    EaseOutQuint,
+    EaseInOutQuint,
+    EaseInCirc,
+    EaseOutCirc, 
+    EaseInOutCirc,
+    EaseInElastic, 
+    EaseOutElastic,
+    EaseInOutElastic,
+    EaseInQuad,
+    EaseOutQuad, 
+    EaseInOutQuad,
+    EaseInQuart,
+    EaseOutQuart, 
+    EaseInOutQuart,
+    EaseInExpo, 
+    EaseOutExpo, 
+    EaseInOutExpo, 
+    EaseInBack,
+    EaseOutBack, 
+    EaseInOutBack,
+    EaseInBounce, 
+    EaseOutBounce, 
+    EaseInOutBounce,
+}
