@@ -13,6 +13,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Buttplug;
 using Buttplug.NewtonsoftJson;
+using Celeste.Mod.CelesteButtplug.Managers;
+using Celeste.Mod.CelesteButtplug.Settings.Multiplayer;
 
 namespace Celeste.Mod.CelesteButtplug
 {
@@ -30,9 +32,9 @@ namespace Celeste.Mod.CelesteButtplug
         /// </summary>
         private static CelesteButtplugModule Instance { get; set; }
 
-        public override Type SettingsType => typeof(CelesteButtplugModuleSettings);
+        public override Type SettingsType => typeof(Settings.CelesteButtplugModuleSettings);
 
-        public static CelesteButtplugModuleSettings Settings => (CelesteButtplugModuleSettings)Instance._Settings;
+        public static Settings.CelesteButtplugModuleSettings Settings => (Settings.CelesteButtplugModuleSettings)Instance._Settings;
 
         public override Type SessionType => typeof(CelesteButtplugModuleSession);
 
@@ -50,6 +52,13 @@ namespace Celeste.Mod.CelesteButtplug
         /// </summary>
         private static ButtplugClient Client { get; } = new ButtplugClient("CelesteButtplug", Converter);
 
+        /// <summary>
+        /// Made by Load from the loaded settings. The menu entries and every trigger go through it.
+        /// </summary>
+        public static ButtplugClientManager Manager { get; private set; }
+
+        public static MultiplayerHooksManager MultiplayerHooksManager { get; private set; }
+
         public CelesteButtplugModule()
         {
             Instance = this;
@@ -63,8 +72,18 @@ namespace Celeste.Mod.CelesteButtplug
         /// </summary>
         public override async void Load()
         {
-            await TryReconnect();
+            Manager = new ButtplugClientManager(Settings);
+            MultiplayerHooksManager = new MultiplayerHooksManager();
+            await Manager.TryReconnect();
             Events.Register();
+            MultiplayerHooksManager.Register();
+
+            // A saved "Multiplayer activated" listens to the ghosts as switching it on in the menu does.
+            foreach (MultiplayerTriggerSubMenu subMenu in new MultiplayerTriggerSubMenu[] { Settings.OnDie, Settings.OnDash, Settings.OnJump, Settings.OnSqueesh, Settings.OnPickup, Settings.OnThrow })
+            {
+                if (subMenu.Multiplayer)
+                    subMenu.OnEnabled();
+            }
         }
 
         /// <summary>
@@ -73,8 +92,9 @@ namespace Celeste.Mod.CelesteButtplug
         /// </summary>
         public override async void Unload()
         {
-            await Disconnect();
+            await Manager.Disconnect();
             Events.Unregister();
+            MultiplayerHooksManager.Unregister();
         }
 
         /// <summary>

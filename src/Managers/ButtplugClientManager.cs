@@ -11,10 +11,10 @@ namespace Celeste.Mod.CelesteButtplug.Managers
 {
     public class ButtplugClientManager
     {
-        private readonly CelesteButtplugModuleSettings _settings;
+        private readonly Settings.CelesteButtplugModuleSettings _settings;
         private CancellationTokenSource _tokenSource;
 
-        public ButtplugClientManager(CelesteButtplugModuleSettings settings)
+        public ButtplugClientManager(Settings.CelesteButtplugModuleSettings settings)
         {
             _settings = settings;
             Client = new ButtplugClient("CelesteButtplug", new ButtplugNewtonsoftJsonConverter());
