@@ -37,7 +37,7 @@ public sealed class Host : IDisposable
     {
         if (celesteNet)
             Everest.Register(new CelesteNetClientModule());
-        Everest.Register(new CelesteButtplugModule(), $"IntifaceConnection: {Address}\nMillis: 300\n{settingsYaml}");
+        Everest.Register(new CelesteButtplugModule(), $"IntifaceConnection: {Address}\n{settingsYaml}");
     }
 
     public void Dispose()

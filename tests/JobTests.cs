@@ -107,7 +107,7 @@ public class JobTests : IDisposable
         };
         // Each event gets its own strength, so the level tells which setting buzzed.
         _host.Load("AutomaticallyConnect: true\n" + string.Concat(settings.Select((setting, i) =>
-            $"{setting}: {{ Enabled: true, OverrideGlobalStrength: true, Strength: {10 * (i + 1)}, OverrideGlobalMillis: true, Millis: 200 }}\n")));
+            $"{setting}: {{ Enabled: true, OverrideGlobalStrength: true, Strength: {10 * (i + 1)} }}\n")));
 
         for (int i = 0; i < events.Length; i++)
         {
