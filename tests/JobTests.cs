@@ -131,10 +131,10 @@ public class JobTests : IDisposable
         Assert.Empty(_host.CommandsFor(1, "Constrict"));
     }
 
-    private Ghost AddGhost()
+    private static Ghost AddGhost(Host host)
     {
         Ghost ghost = new() { PlayerInfo = new DataPlayerInfo { FullName = "Theo" }, Position = new Vector2(100, 100) };
-        _host.Level.Add(ghost);
+        host.Level.Add(ghost);
         return ghost;
     }
 
@@ -144,7 +144,7 @@ public class JobTests : IDisposable
     public void GhostAnimationBuzzesOnlyWithMultiplayerOn(bool multiplayer)
     {
         _host.Load($"AutomaticallyConnect: true\nOnJump: {{ Enabled: true, Multiplayer: {multiplayer} }}", celesteNet: true);
-        Ghost ghost = AddGhost();
+        Ghost ghost = AddGhost(_host);
 
         ghost.Play("jumpFast");
         _host.Level.Update();
@@ -161,7 +161,7 @@ public class JobTests : IDisposable
     public void GhostDeathBuzzesOnlyWithMultiplayerOn(bool multiplayer)
     {
         _host.Load($"AutomaticallyConnect: true\nOnDie: {{ Enabled: true, Multiplayer: {multiplayer} }}", celesteNet: true);
-        Ghost ghost = AddGhost();
+        Ghost ghost = AddGhost(_host);
 
         ghost.Die();
 
@@ -186,9 +186,7 @@ public class JobTests : IDisposable
         subMenu = new TextMenuExt.SubMenu("OnDash", false);
         CelesteButtplugModule.Settings.OnDash.CreateMultiplayerEntry(subMenu, false);
         subMenu.Items.Single().ConfirmPressed();
-        Ghost ghost = new() { PlayerInfo = new DataPlayerInfo { FullName = "Theo" }, Position = new Vector2(100, 100) };
-        host.Level.Add(ghost);
-        ghost.Play("dash");
+        AddGhost(host).Play("dash");
         host.Level.Update();
 
         Assert.True(CelesteButtplugModule.Settings.OnDash.Multiplayer);

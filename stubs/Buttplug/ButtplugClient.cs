@@ -89,7 +89,7 @@ namespace Buttplug
             await _sending.WaitAsync();
             try
             {
-                await _socket.SendAsync(Encoding.UTF8.GetBytes(_converter.Serialize(name, message)), WebSocketMessageType.Text, true, CancellationToken.None);
+                await ButtplugWebSocket.SendTextAsync(_socket, _converter.Serialize(name, message));
             }
             finally
             {
@@ -103,6 +103,35 @@ namespace Buttplug
 
         private async Task ReceiveAsync(WebSocket socket)
         {
+            for (string frame; (frame = await ButtplugWebSocket.ReceiveTextAsync(socket)) != null;)
+            {
+                foreach ((string name, JObject message) in _converter.Deserialize(frame))
+                {
+                    if (_waiting.TryRemove((uint)message["Id"], out var answer))
+                        answer.SetResult((name, message));
+                }
+            }
+            foreach (uint id in _waiting.Keys)
+            {
+                if (_waiting.TryRemove(id, out var answer))
+                    answer.SetException(new ButtplugException("Disconnected"));
+            }
+        }
+    }
+
+    /// <summary>
+    /// The text frames that both sides of the protocol exchange.
+    /// </summary>
+    public static class ButtplugWebSocket
+    {
+        public static Task SendTextAsync(WebSocket socket, string text) =>
+            socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None);
+
+        /// <summary>
+        /// Returns the next whole text frame, or null once the other side has closed or is gone.
+        /// </summary>
+        public static async Task<string> ReceiveTextAsync(WebSocket socket)
+        {
             byte[] buffer = new byte[4096];
             using MemoryStream frame = new();
             try
@@ -111,25 +140,15 @@ namespace Buttplug
                 {
                     WebSocketReceiveResult result = await socket.ReceiveAsync(buffer, CancellationToken.None);
                     if (result.MessageType == WebSocketMessageType.Close)
-                        break;
+                        return null;
                     frame.Write(buffer, 0, result.Count);
-                    if (!result.EndOfMessage)
-                        continue;
-                    foreach ((string name, JObject message) in _converter.Deserialize(Encoding.UTF8.GetString(frame.ToArray())))
-                    {
-                        if (_waiting.TryRemove((uint)message["Id"], out var answer))
-                            answer.SetResult((name, message));
-                    }
-                    frame.SetLength(0);
+                    if (result.EndOfMessage)
+                        return Encoding.UTF8.GetString(frame.ToArray());
                 }
             }
             catch (WebSocketException)
             {
-            }
-            foreach (uint id in _waiting.Keys)
-            {
-                if (_waiting.TryRemove(id, out var answer))
-                    answer.SetException(new ButtplugException("Disconnected"));
+                return null;
             }
         }
     }

@@ -1,17 +1,17 @@
 /*
  * Stand-in for Intiface Central, the device server: it serves the Buttplug protocol, version 3, over
  * a WebSocket for two simulated devices, keeps each actuator's level, and prints a line for each
- * command it gets.
+ * command it gets. Like the real server, it shares the protocol's message code with the client.
  */
 using System;
 using System.Collections.Concurrent;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.WebSockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Buttplug;
+using Buttplug.NewtonsoftJson;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -41,6 +41,7 @@ namespace Intiface
         public record Command(int Device, int Actuator, string Type, double Level);
 
         private readonly HttpListener _listener = new();
+        private readonly ButtplugNewtonsoftJsonConverter _converter = new();
 
         public Device[] Devices { get; } =
         {
@@ -83,49 +84,34 @@ namespace Intiface
             }
         }
 
+        /// <summary>
+        /// Answers each message of a frame in a frame of its own.
+        /// </summary>
         private async Task ServeAsync(WebSocket socket)
         {
-            byte[] buffer = new byte[4096];
-            using MemoryStream frame = new();
-            try
+            for (string frame; (frame = await ButtplugWebSocket.ReceiveTextAsync(socket)) != null;)
             {
-                while (true)
+                foreach ((string name, JObject fields) in _converter.Deserialize(frame))
                 {
-                    WebSocketReceiveResult result = await socket.ReceiveAsync(buffer, CancellationToken.None);
-                    if (result.MessageType == WebSocketMessageType.Close)
-                    {
-                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
-                        return;
-                    }
-                    frame.Write(buffer, 0, result.Count);
-                    if (!result.EndOfMessage)
-                        continue;
-                    JArray answers = new(JArray.Parse(Encoding.UTF8.GetString(frame.ToArray())).Cast<JObject>().Select(Answer));
-                    frame.SetLength(0);
-                    await socket.SendAsync(Encoding.UTF8.GetBytes(answers.ToString(Formatting.None)), WebSocketMessageType.Text, true, CancellationToken.None);
+                    (string answerName, JObject answer) = Answer(name, fields);
+                    answer.AddFirst(new JProperty("Id", fields["Id"]));
+                    await ButtplugWebSocket.SendTextAsync(socket, _converter.Serialize(answerName, answer));
                 }
             }
-            catch (WebSocketException)
-            {
-            }
+            if (socket.State == WebSocketState.CloseReceived)
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
         }
 
-        private JObject Answer(JObject request)
-        {
-            JProperty message = request.Properties().First();
-            JObject fields = (JObject)message.Value;
-            (string name, JObject answer) = message.Name switch
+        private (string, JObject) Answer(string name, JObject fields) =>
+            name switch
             {
                 "RequestServerInfo" => ("ServerInfo", new JObject { ["ServerName"] = "Intiface stand-in", ["MessageVersion"] = 3, ["MaxPingTime"] = 0 }),
                 "RequestDeviceList" => ("DeviceList", new JObject { ["Devices"] = new JArray(Devices.Select(Describe)) }),
                 "ScalarCmd" => Set(fields, "Scalars", "Scalar"),
                 "RotateCmd" => Set(fields, "Rotations", "Speed"),
                 "StopAllDevices" => StopAll(),
-                _ => Error(3, $"Unknown message {message.Name}")
+                _ => Error(3, $"Unknown message {name}")
             };
-            answer.AddFirst(new JProperty("Id", fields["Id"]));
-            return new JObject { [name] = answer };
-        }
 
         private static JObject Describe(Device device, int index) => new()
         {
