@@ -185,7 +185,7 @@ namespace Celeste.Mod.CelesteButtplug
             {
                 double scalar = GetScalar(strength, triggerSubMenu.EasingCurve, stopAt, millis);
                 await TriggerBuzzAsync(device, scalar);
-            }, 2, -1, _tokenSource.Token));
+            }, 2, Timeout.Infinite, _tokenSource.Token));
 
             // Once the wait completes, sends zero so the actuators do not stay at their last
             // level.

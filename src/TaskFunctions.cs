@@ -8,10 +8,10 @@ namespace Celeste.Mod.CelesteButtplug
     {
         /// <summary>
         /// Runs action, then waits frequency ms, for as long as condition holds. A timeout in ms
-        /// (-1: none) or a cancelled token ends it early without throwing, once the running action
-        /// is done.
+        /// (none by default) or a cancelled token ends it early without throwing, once the running
+        /// action is done.
         /// </summary>
-        public static async Task WaitWhile(Func<bool> condition, Func<Task> action, int frequency = 25, int timeout = -1, CancellationToken token = default)
+        public static async Task WaitWhile(Func<bool> condition, Func<Task> action, int frequency = 25, int timeout = Timeout.Infinite, CancellationToken token = default)
         {
             using CancellationTokenSource source = CancellationTokenSource.CreateLinkedTokenSource(token);
             source.CancelAfter(timeout);

@@ -58,7 +58,7 @@ public class RuleTests
         int runs = 0;
         using CancellationTokenSource source = new();
         await source.CancelAsync();
-        await TaskFunctions.WaitWhile(() => true, () => Task.FromResult(++runs), 5, -1, source.Token);
+        await TaskFunctions.WaitWhile(() => true, () => Task.FromResult(++runs), 5, Timeout.Infinite, source.Token);
         Assert.Equal(1, runs);
     }
 
