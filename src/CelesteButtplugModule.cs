@@ -125,7 +125,7 @@ namespace Celeste.Mod.CelesteButtplug
             await Client.StopAllDevicesAsync();
             Logger.Debug("CelesteButtplugModule", "All devices: off");
             await Client.DisconnectAsync();
-            Logger.Debug("CelesteButtplugModule", $"Successfully disconnected");
+            Logger.Debug("CelesteButtplugModule", "Successfully disconnected");
         }
 
         /// <summary>
@@ -261,8 +261,7 @@ namespace Celeste.Mod.CelesteButtplug
         private static double GetScalar(double strength, EasingFunction easingCurve, DateTime stopAt, int millis)
         {
             double time = (stopAt - DateTime.Now).TotalMilliseconds / millis;
-            double scalar = easingCurve.GetEasedValue((float)time) * strength;
-            return scalar;
+            return easingCurve.GetEasedValue((float)time) * strength;
         }
     }
 }

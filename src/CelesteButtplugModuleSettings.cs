@@ -95,7 +95,7 @@ namespace Celeste.Mod.CelesteButtplug
                 }
                 tryOutEntry.Disabled = true;
 
-                Task _ = Task.Run(async () =>
+                Task.Run(async () =>
                 {
                     // Shows the resolved values first, for example 25% and 2 seconds with the
                     // TryOutSettings defaults, then waits one second before starting.

@@ -171,9 +171,8 @@ namespace Celeste.Mod.CelesteButtplug.Managers
 
         private static double GetScalar(double strength, EasingFunction easingCurve, DateTime stopAt, int millis)
         {
-            double now = (stopAt - DateTime.Now).TotalMilliseconds / millis;
-            double easedValue = easingCurve.GetEasedValue((float)now);
-            return easedValue * strength;
+            double time = (stopAt - DateTime.Now).TotalMilliseconds / millis;
+            return easingCurve.GetEasedValue((float)time) * strength;
         }
     }
 }
