@@ -18,7 +18,7 @@ public class MultiplayerHooksManager
     public bool IsCompatible { get; private set; } = false;
 
     private static Type? _ghostType;
-    private System.Collections.Generic.List<ILHook> _hooks = new();
+    private List<ILHook> _hooks = new();
 
     public MultiplayerHooksManager()
     {
@@ -31,8 +31,8 @@ public class MultiplayerHooksManager
         if (IsCompatible) return true;
 
         // Load mod and check if version is correct
-        var module = Everest.Modules.Where(module => module.Metadata.Name == ModName).ToList();
-        if (!module.Any())
+        var modules = Everest.Modules.Where(module => module.Metadata.Name == ModName).ToList();
+        if (!modules.Any())
         {
             Logger.Debug("CelesteButtplugModule", "No CelesteNet.Client found");
             return false;
@@ -40,9 +40,9 @@ public class MultiplayerHooksManager
 
         var compatibleModVersions = ModVersions.Split(',');
 
-        if (!module.Where(module => compatibleModVersions.Any(s => module.Metadata.VersionString == s)).Any()) // VersionString gives correct version in tostring form
+        if (!modules.Where(module => compatibleModVersions.Any(s => module.Metadata.VersionString == s)).Any()) // VersionString gives correct version in tostring form
         {
-            Logger.Debug("CelesteButtplugModule", $"CelesteNet.Client found, but incompatible... (found: {string.Join(", ", module.Select(m => m.Metadata.VersionString).ToArray())})");
+            Logger.Debug("CelesteButtplugModule", $"CelesteNet.Client found, but incompatible... (found: {string.Join(", ", modules.Select(m => m.Metadata.VersionString).ToArray())})");
             return false;
         }
 

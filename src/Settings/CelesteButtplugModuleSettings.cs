@@ -123,12 +123,12 @@ namespace Celeste.Mod.CelesteButtplug.Settings
 
             public IEnumerable<ActuatorType> GetActuatorTypes()
             {
-                HashSet<ActuatorType> list = new HashSet<ActuatorType>();
-                if (Vibrate) list.Add(ActuatorType.Vibrate);
-                if (Oscillate) list.Add(ActuatorType.Oscillate);
-                if (Constrict) list.Add(ActuatorType.Constrict);
-                if (Inflate) list.Add(ActuatorType.Inflate);
-                return list;
+                HashSet<ActuatorType> actuatorTypes = new HashSet<ActuatorType>();
+                if (Vibrate) actuatorTypes.Add(ActuatorType.Vibrate);
+                if (Oscillate) actuatorTypes.Add(ActuatorType.Oscillate);
+                if (Constrict) actuatorTypes.Add(ActuatorType.Constrict);
+                if (Inflate) actuatorTypes.Add(ActuatorType.Inflate);
+                return actuatorTypes;
             }
         }
 
