@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CelesteButtplug.Tests;
 
-public class JobTests : IDisposable
+public class ModTests : IDisposable
 {
     private readonly Host _host = new();
 
